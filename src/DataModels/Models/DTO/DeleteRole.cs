@@ -1,0 +1,7 @@
+namespace DataModels.Models.DTO
+{
+    public class DeleteRole
+    {
+        public string roleName { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using CALBEDOR.Model;
+
+namespace DataModels.Models.ViewModels
+{
+    public class UsersWithRoles
+    {
+        public ApplicationUser user { get; set; }
+        public List<ApplicationRoles> roles { get; set; }
+    }
+}
