@@ -196,7 +196,10 @@ namespace CALBEDOR.Controllers
                     var roles = await _roleManager.FindByNameAsync(role);
                     if (roles != null)
                     {
-                        await _userManager.CreateAsync(appUSer, roleName.password);
+                        if (appUSer.Id == 0)
+                        {
+                            await _userManager.CreateAsync(appUSer, roleName.password);
+                        }
                         await _userManager.AddToRoleAsync(appUSer, role);
                     }
 
