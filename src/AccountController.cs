@@ -70,12 +70,12 @@ namespace CALBEDOR.Controllers
             }
 
             var result = await _signInManager.CheckPasswordSignInAsync(user, loginDto.password, false);
-            await _signInManager.RefreshSignInAsync(user);
             if (result.Succeeded)
             {
+                await _signInManager.RefreshSignInAsync(user);
                 HttpContext.Session.SetString("UserId", user.Id.ToString());
                 var roleinfo = await _userManager.GetRolesAsync(user);
-                var userInfo = await _context.Users.Include(x => x.Claims).Where(u => u.UserName == loginDto.UserName).Select(x => x.Claims).FirstOrDefaultAsync();
+                var userInfo = await _context.Users.Include(x => x.Claims).Where(u => u.Id == user.Id).Select(x => x.Claims).FirstOrDefaultAsync();
 
                 var claimsList = userInfo.Select(x => x.ClaimValue);
 
@@ -86,14 +86,13 @@ namespace CALBEDOR.Controllers
                new Claim("client_id", "calbedor_spa"),
                new Claim(ClaimTypes.Name,user.UserName),
                 new Claim(ClaimTypes.Email, user.Email),
-                new Claim(ClaimTypes.Role, String.Join(",",roleinfo)),
                 new Claim("userId",user.Id.ToString()),
                 new Claim("role", String.Join(",",roleinfo)),
                 new Claim("name",user.UserName),
                                 new Claim("permissions", String.Join(",",claimsList)),
                                     new Claim("userId",user.Id.ToString()),
                                         new Claim("email",user.Email)
-                    };
+                    }.Concat(roleinfo.Select(role => new Claim(ClaimTypes.Role, role)));
 
 
                 var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_config["Jwt:Key"]));
@@ -165,6 +164,10 @@ namespace CALBEDOR.Controllers
                         await _roleManager.AddClaimAsync(roleData, new Claim("permission", ApplicationPermissions.GetPermissionByValue(claim)));
                     }
                 }
+                else
+                {
+                    return BadRequest(result.Errors);
+                }
 
 
 
@@ -186,20 +189,20 @@ namespace CALBEDOR.Controllers
                 account.UserName = roleName.userName;
                 account.Email = roleName.userName;
                 account.FullName = roleName.fullName;
-                account.password = roleName.password;
                 account.UpdatedDate = DateTime.Now;
                 account.UpdatedBy = Utilities.GetUserId(User);
                 var appUSer = account;
+                var result = await _userManager.CreateAsync(appUSer, roleName.password);
+                if (!result.Succeeded)
+                {
+                    return BadRequest(result.Errors);
+                }
 
                 foreach (string role in roleName.roles)
                 {
                     var roles = await _roleManager.FindByNameAsync(role);
                     if (roles != null)
                     {
-                        if (appUSer.Id == 0)
-                        {
-                            await _userManager.CreateAsync(appUSer, roleName.password);
-                        }
                         await _userManager.AddToRoleAsync(appUSer, role);
                     }
 
@@ -223,9 +226,9 @@ namespace CALBEDOR.Controllers
         {
             try
             {
-                if (!userData.roles.Contains("Administrator"))
+                var user = await _userManager.FindByIdAsync(userData.userId.ToString());
+                if (!await _userManager.IsInRoleAsync(user, "Administrator"))
                 {
-                    var user = await _userManager.FindByIdAsync(userData.userId.ToString());
                     await _userManager.DeleteAsync(user);
                     return Ok();
                 }
@@ -273,6 +276,8 @@ namespace CALBEDOR.Controllers
                 user.Email = userData.userName;
                 user.UpdatedDate = DateTime.Now;
                 user.UpdatedBy = Utilities.GetUserId(User);
+                await _userManager.UpdateNormalizedUserNameAsync(user);
+                await _userManager.UpdateNormalizedEmailAsync(user);
 
                 //Check if there  any claim that has been updated
                 var userClaim = await _userManager.GetClaimsAsync(user);
@@ -310,8 +315,11 @@ namespace CALBEDOR.Controllers
 
                 if (userData.isPassWordChange == true)
                 {
-                    var userUpdated = await _userManager.ChangePasswordAsync(user, user.password, userData.password);
-                    user.password = userData.password;
+                    var userUpdated = await _userManager.ResetPasswordAsync(user, await _userManager.GeneratePasswordResetTokenAsync(user), userData.password);
+                    if (!userUpdated.Succeeded)
+                    {
+                        return BadRequest(userUpdated.Errors);
+                    }
                 }
 
 
@@ -388,6 +396,7 @@ namespace CALBEDOR.Controllers
                 role.UpdatedDate = DateTime.Now;
                 role.Description = roleDto.description;
                 role.UpdatedBy = Utilities.GetUserId(User);
+                await _roleManager.UpdateNormalizedRoleNameAsync(role);
                 //Check if there  any claim that has been updated
                 var claims = await _roleManager.GetClaimsAsync(role);
                 var existingClaims = claims.Select(x => x.Value).ToList(); // Retrieve existing claims from the role
@@ -443,7 +452,7 @@ namespace CALBEDOR.Controllers
                             var responseBody = await response.Content.ReadAsStringAsync();
                             Console.WriteLine("Response Body:");
                             Console.WriteLine(responseBody);
-                            return Ok(System.Text.Json.JsonSerializer.Serialize(responseBody));
+                            return Content(responseBody, "application/json");
                         }
 
                         else

@@ -2,6 +2,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -89,6 +90,8 @@ namespace CALBEDOR.Tests
         {
             var client = await Admin();
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("api/Account/get-all-users")).StatusCode);
+            var admin = _api.Services.GetRequiredService<IConfiguration>().GetSection("Admin");
+            Assert.NotNull((await Json(await Login(admin["UserName"].ToUpperInvariant(), admin["Password"])))["access_token"]);
             Assert.Equal("Password is incorrect. Please try again", (string)(await Json(await Login(_api.Services.GetRequiredService<IConfiguration>()["Admin:UserName"], "wrong")))["error"]);
             Assert.Equal(HttpStatusCode.BadRequest, (await Login(NewName(), Password)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _api.CreateClient().GetAsync("api/Account/get-all-users")).StatusCode);
@@ -114,10 +117,17 @@ namespace CALBEDOR.Tests
             var role = NewName();
             await CreateRole(client, role);
             var name = NewName();
-            var id = (int)(await CreateUser(client, name, new[] { role, "Administrator" }, new[] { "users.view", "roles.view" }))["id"];
-            Assert.Equal(2, (await Json(await client.GetAsync($"api/Account/get-user-byid?id={id}")))["roles"].AsArray().Count);
-            var token = (string)(await Json(await Login(name, Password)))["access_token"];
-            Assert.Equal("users.view,roles.view", new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.First(c => c.Type == "permissions").Value);
+            var created = await CreateUser(client, name, new[] { role, "Administrator" }, new[] { "users.view", "roles.view" });
+            Assert.Null(created["password"]);
+            Assert.Equal(2, (await Json(await client.GetAsync($"api/Account/get-user-byid?id={(int)created["id"]}")))["roles"].AsArray().Count);
+            var token = new JwtSecurityTokenHandler().ReadJwtToken((string)(await Json(await Login(name, Password)))["access_token"]);
+            Assert.Equal("users.view,roles.view", token.Claims.First(c => c.Type == "permissions").Value);
+            Assert.Equal(new[] { "Administrator", role }, token.Claims.Where(c => c.Type == ClaimTypes.Role).Select(c => c.Value).OrderBy(v => v));
+            var roleless = NewName();
+            await CreateUser(client, roleless, new string[0], new string[0]);
+            Assert.NotNull((await Json(await Login(roleless, Password)))["access_token"]);
+            var taken = await client.PostAsJsonAsync("api/Account/createUser", new { userName = name, fullName = "Again", password = Password, roles = new[] { role }, claims = new string[0] });
+            Assert.Equal(HttpStatusCode.BadRequest, taken.StatusCode);
         }
 
         [Fact]
@@ -146,16 +156,23 @@ namespace CALBEDOR.Tests
             Assert.Equal(roleId, (int)user["roles"].AsArray().Single()["roleId"]);
             Assert.NotNull((await Json(await Login(name, Password)))["error"]);
             Assert.NotNull((await Json(await Login(name, "Changed#987")))["access_token"]);
+            var refused = await client.PostAsJsonAsync("api/Account/updateuser", new { userId = id, userName = name, fullName = "Renamed", claims = new object[0], roles = new object[0], isPassWordChange = true, password = "short" });
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            var renamed = NewName();
+            await client.PostAsJsonAsync("api/Account/updateuser", new { userId = id, userName = renamed, fullName = "Renamed", claims = new object[0], roles = new object[0], isPassWordChange = false });
+            Assert.NotNull((await Json(await Login(renamed, "Changed#987")))["access_token"]);
         }
 
         [Fact]
         public async Task DeleteUser_RemovesTheUser()
         {
             var client = await Admin();
-            var id = (int)(await CreateUser(client, NewName(), new[] { "Administrator" }, new string[0]))["id"];
+            var id = (int)(await CreateUser(client, NewName(), new string[0], new string[0]))["id"];
             var response = await client.PostAsJsonAsync("api/Account/delete-user", new { userId = id, roles = new[] { "Operator" } });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync($"api/Account/get-user-byid?id={id}")).StatusCode);
+            var admin = (int)(await CreateUser(client, NewName(), new[] { "Administrator" }, new string[0]))["id"];
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/Account/delete-user", new { userId = admin, roles = new[] { "Operator" } })).StatusCode);
         }
 
         [Fact]
@@ -173,7 +190,9 @@ namespace CALBEDOR.Tests
         [Fact]
         public async Task CreateRole_StoresDescriptionAndPermissionClaims()
         {
-            var role = await CreateRole(await Admin(), NewName(), "roles.view", "roles.manage");
+            var client = await Admin();
+            var role = await CreateRole(client, NewName(), "roles.view", "roles.manage");
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/Account/createRole", new { roleName = (string)role["name"], description = "", claims = new string[0] })).StatusCode);
             Assert.Equal("made by a test", (string)role["description"]);
             Assert.Equal(new[] { "permission", "permission" }, Values(role["claims"], "claimType"));
             Assert.Equal(new[] { "roles.view", "roles.manage" }, Values(role["claims"], "claimValue"));
@@ -197,6 +216,9 @@ namespace CALBEDOR.Tests
             Assert.Equal(name, (string)role["name"]);
             Assert.Equal("changed", (string)role["description"]);
             Assert.Equal(new[] { "users.manage" }, Values(role["claims"], "claimValue"));
+            var renamed = NewName();
+            await client.PostAsJsonAsync("api/Account/update-role", new { roleId = id, rolename = renamed, description = "changed", claims = new object[0] });
+            Assert.Equal(new[] { "users.manage" }, (await Json(await client.GetAsync($"api/Account/get-role-claims?roleName={renamed}"))).AsArray().Select(x => (string)x));
         }
 
         [Fact]
@@ -237,7 +259,7 @@ namespace CALBEDOR.Tests
             {
                 var served = await client.GetAsync("api/Account/set-cookie");
                 Assert.Equal(HttpStatusCode.OK, served.StatusCode);
-                Assert.Contains("Temperature", await served.Content.ReadAsStringAsync());
+                Assert.Equal("Temperature", (string)(await Json(served))[0]);
                 Assert.Contains(served.Headers.GetValues("Set-Cookie"), c => c.StartsWith("authToken=") && c.Contains("httponly"));
                 await edge.StopAsync();
                 Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("api/Account/set-cookie")).StatusCode);

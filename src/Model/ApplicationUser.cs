@@ -5,7 +5,6 @@ namespace CALBEDOR.Model
     public class ApplicationUser : IdentityUser<int>
     {
         public string FullName { get; set; }
-        public string password { get; set; }
         public DateTime UpdatedDate { get; set; }
         public int UpdatedBy { get; set; }
         public ICollection<IdentityUserRole<int>> Roles { get; set; }

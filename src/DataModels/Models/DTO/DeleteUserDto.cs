@@ -3,6 +3,5 @@ namespace DataModels.Models.DTO
     public class DeleteUserDto
     {
         public int userId { get; set; }
-        public List<string> roles { get; set; }
     }
 }
