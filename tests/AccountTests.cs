@@ -92,7 +92,7 @@ namespace CALBEDOR.Tests
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("api/Account/get-all-users")).StatusCode);
             var admin = _api.Services.GetRequiredService<IConfiguration>().GetSection("Admin");
             Assert.NotNull((await Json(await Login(admin["UserName"].ToUpperInvariant(), admin["Password"])))["access_token"]);
-            Assert.Equal("Password is incorrect. Please try again", (string)(await Json(await Login(_api.Services.GetRequiredService<IConfiguration>()["Admin:UserName"], "wrong")))["error"]);
+            Assert.Equal("Password is incorrect. Please try again", (string)(await Json(await Login(admin["UserName"], "wrong")))["error"]);
             Assert.Equal(HttpStatusCode.BadRequest, (await Login(NewName(), Password)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _api.CreateClient().GetAsync("api/Account/get-all-users")).StatusCode);
         }
