@@ -181,39 +181,38 @@ namespace CALBEDOR.Controllers
         }
 
         [HttpPost("createUser")]
-        public async Task<IActionResult> createUser(CreateUserDto roleName)
+        public async Task<IActionResult> createUser(CreateUserDto userData)
         {
             try
             {
                 var account = new ApplicationUser();
-                account.UserName = roleName.userName;
-                account.Email = roleName.userName;
-                account.FullName = roleName.fullName;
+                account.UserName = userData.userName;
+                account.Email = userData.userName;
+                account.FullName = userData.fullName;
                 account.UpdatedDate = DateTime.Now;
                 account.UpdatedBy = Utilities.GetUserId(User);
-                var appUSer = account;
-                var result = await _userManager.CreateAsync(appUSer, roleName.password);
+                var result = await _userManager.CreateAsync(account, userData.password);
                 if (!result.Succeeded)
                 {
                     return BadRequest(result.Errors);
                 }
 
-                foreach (string role in roleName.roles)
+                foreach (string role in userData.roles)
                 {
                     var roles = await _roleManager.FindByNameAsync(role);
                     if (roles != null)
                     {
-                        await _userManager.AddToRoleAsync(appUSer, role);
+                        await _userManager.AddToRoleAsync(account, role);
                     }
 
                 }
-                foreach (string claim in roleName.claims)
+                foreach (string claim in userData.claims)
                 {
-                    await _userManager.AddClaimAsync(appUSer, new Claim("permission", ApplicationPermissions.GetPermissionByValue(claim)));
+                    await _userManager.AddClaimAsync(account, new Claim("permission", ApplicationPermissions.GetPermissionByValue(claim)));
                 }
 
 
-                return Ok(appUSer);
+                return Ok(account);
             }
             catch (Exception ex)
             {
