@@ -148,12 +148,11 @@ namespace CALBEDOR.Controllers
         {
             try
             {
-                var db = new ApplicationRoles();
-                db.Name = role.roleName;
-                db.Description = role.description;
-                db.UpdatedDate = DateTime.UtcNow;
-                db.UpdatedBy = Utilities.GetUserId(User);
-                var roleData = db;
+                var roleData = new ApplicationRoles();
+                roleData.Name = role.roleName;
+                roleData.Description = role.description;
+                roleData.UpdatedDate = DateTime.UtcNow;
+                roleData.UpdatedBy = Utilities.GetUserId(User);
                 var result = await _roleManager.CreateAsync(roleData);
                 if (result.Succeeded)
                 {
