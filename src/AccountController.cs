@@ -331,11 +331,11 @@ namespace CALBEDOR.Controllers
         }
 
         [HttpGet("get-roles")]
-        public async Task<IActionResult> getAllClaims()
+        public async Task<IActionResult> getRoles()
         {
-            var claims = _roleManager.Roles.Include(x => x.Claims).ToList();
+            var roles = _roleManager.Roles.Include(x => x.Claims).ToList();
 
-            return Ok(claims);
+            return Ok(roles);
         }
 
         [HttpGet("get-role-claims")]
