@@ -125,8 +125,8 @@ namespace CALBEDOR.Controllers
                     var listOfRoles = new List<ApplicationRoles>();
                     foreach (var role in user.Roles)
                     {
-                        var roles = await _roleManager.FindByIdAsync(role.RoleId.ToString());
-                        listOfRoles.Add(roles);
+                        var applicationRole = await _roleManager.FindByIdAsync(role.RoleId.ToString());
+                        listOfRoles.Add(applicationRole);
                     }
 
                     listOfUsers.Add(new UsersWithRoles
@@ -198,8 +198,8 @@ namespace CALBEDOR.Controllers
 
                 foreach (string role in userData.roles)
                 {
-                    var roles = await _roleManager.FindByNameAsync(role);
-                    if (roles != null)
+                    var existingRole = await _roleManager.FindByNameAsync(role);
+                    if (existingRole != null)
                     {
                         await _userManager.AddToRoleAsync(account, role);
                     }
